@@ -82,7 +82,7 @@ namespace ValmeFen
             // The model number goes out through the bNfcOK parameter.
             bNfcOK = g_iModel;
             usbHid.DebugLog("RALSAZO: Nfc, <----GetTpVer exit");
-            return Convert.ToBoolean(retVal);
+            return retVal;
         }
 
         public void RalsazoTp_Suspend()
@@ -120,7 +120,7 @@ namespace ValmeFen
             iData = _report.reportBuff;
             // Only reports starting 07 50 70 are considered. Event codes 03 and 0B each fire the
             // host callback once.
-            if (iData[0] == (byte)7 && iData[1] == 0x50 && iData[2] == 0x70)
+            if (iData[0] == 7 && iData[1] == 0x50 && iData[2] == 0x70)
             {
                 if (iData[3] == 0x03 || iData[3] == 0x0B)
                 {
@@ -183,7 +183,7 @@ namespace ValmeFen
                     }
 
                     // The length is cast to a byte. This is lossless because n never exceeds 136.
-                    retVal = usbHid.Wr_NFC_Buff(0x54, MidCnt * block + addr, (byte)(Convert.ToInt16(n)), buff_W);
+                    retVal = usbHid.Wr_NFC_Buff(0x54, MidCnt * block + addr, (byte)n, buff_W);
                     // The pause grows with the chunk size and never drops below 80 ms. A full
                     // 136-byte chunk gives 136*100/195 = 69, so it is raised to 80.
                     long timeDelay = n*100/195;
