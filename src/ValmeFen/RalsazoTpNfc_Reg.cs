@@ -114,10 +114,7 @@ namespace ValmeFen
         }
         private void usb_DataReceived(object sender, EventArgs e)
         {
-            report _report = (report)e;
-            byte[] iData;
-
-            iData = _report.reportBuff;
+            byte[] iData = ((report)e).reportBuff;
             // Only reports starting 07 50 70 are considered. Event codes 03 and 0B each fire the
             // host callback once.
             if (iData[0] == 7 && iData[1] == 0x50 && iData[2] == 0x70)
@@ -144,9 +141,8 @@ namespace ValmeFen
         public bool RalsazoTpNfc_WrBuff(byte[] buff, int addr, int len)
         {
             bool retVal = false;
-            string sTemp = BitConverter.ToString(buff); // debug log
             usbHid.DebugLog("RALSAZO: Nfc, ---->RalsazoTpNfc_WrBuff() addr=" + addr.ToString() +
-                " len=" + len.ToString() + " buff=" + sTemp);
+                " len=" + len.ToString() + " buff=" + BitConverter.ToString(buff));
             // Each chunk carries at most 136 bytes. A 300-byte write goes out as 136, 136 and 28
             // bytes, sent to addr, addr+136 and addr+272.
             int block = 200 - 64;
